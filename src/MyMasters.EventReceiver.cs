@@ -39,16 +39,17 @@ namespace MyMasters.Features.MyMasters
                 SPFile file = site.RootWeb.GetFile("_catalogs/masterpage/PersonalSite.master");
                 file.Delete();
 
-                try
+                foreach (string folder in new[] { "CustomCssFiles", "CustomJSFiles", "CustomImages" })
                 {
-                    // Each Delete fails if its folder is missing. Because of the shared catch, one
-                    // missing folder also skips the folders listed after it.
-                    site.RootWeb.Folders["Style Library"].SubFolders.Delete("CustomCssFiles");
-                    site.RootWeb.Folders["Style Library"].SubFolders.Delete("CustomJSFiles");
-                    site.RootWeb.Folders["Style Library"].SubFolders.Delete("CustomImages");
-                }
-                catch (Exception)
-                {
+                    try
+                    {
+                        // Delete fails if the folder is missing; each folder has its own catch,
+                        // so a missing folder does not keep the others from being deleted.
+                        site.RootWeb.Folders["Style Library"].SubFolders.Delete(folder);
+                    }
+                    catch (Exception)
+                    {
+                    }
                 }
             }
         }

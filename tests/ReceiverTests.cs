@@ -90,5 +90,15 @@ namespace MyMasters.Tests
             Assert.False(this.Web.GetFile("_catalogs/masterpage/PersonalSite.master").Exists);
             Assert.Empty(this.Web.Folders["Style Library"].SubFolders);
         }
+
+        [Fact]
+        public void DeactivationDeletesStyleFoldersWhenOneIsMissing()
+        {
+            this.Web.Folders["Style Library"].SubFolders.Delete("CustomCssFiles");
+
+            new MyMastersEventReceiver().FeatureDeactivating(this.Properties);
+
+            Assert.Empty(this.Web.Folders["Style Library"].SubFolders);
+        }
     }
 }
