@@ -48,7 +48,7 @@ namespace MyMasters.Example
             receiver.FeatureActivated(properties);
             SPFile page = PublishingWeb.GetPublishingWeb(web).DefaultPage;
             Console.WriteLine("Activated: MasterUrl {0}, CustomMasterUrl {1}", web.MasterUrl, web.CustomMasterUrl);
-            Console.WriteLine("Default page {0}: \"{1}\", published {2}", page.Url, web.Lists["Pages"].Items.Single(item => item.File == page)["Title"], page.Published);
+            Console.WriteLine("Default page {0}: \"{1}\", published {2}", page.Url, web.Lists["Pages"].Items.Single(item => item.File == page).Stored["Title"], page.Published);
             Console.WriteLine("Web parts: " + string.Join(", ", web.GetLimitedWebPartManager(page.Url, PersonalizationScope.Shared).WebParts.Select(part => part.Title)));
 
             receiver.FeatureDeactivating(properties);

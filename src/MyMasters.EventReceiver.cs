@@ -147,6 +147,7 @@ namespace MyMasters.Features.MyMasters
             PublishingPage newPage = pages.Add("Wellcome.aspx", layout);
             SPListItem newRootFolder = newPage.ListItem;
             newRootFolder["Title"] = "Wellcome to my personal site";
+            newRootFolder.Update();
 
             // Configure wellcome page
             SPLimitedWebPartManager webPartManager = web.GetLimitedWebPartManager(newPage.Url, PersonalizationScope.Shared);
@@ -217,6 +218,7 @@ namespace MyMasters.Features.MyMasters
             }
 
             pubWeb.Update();
+            web.Dispose();
 
         }   
     }

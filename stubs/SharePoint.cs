@@ -46,6 +46,7 @@ namespace Microsoft.SharePoint
         internal Dictionary<string, SPFile> Files = new();
         internal SPFile DefaultPage;
         public void Update() { }
+        public void Dispose() { }
         public SPFile AddFile(string url, string text) => this.Files[url] = new SPFile(this, url, text);
         public SPFile GetFile(string url)
         {
@@ -107,6 +108,7 @@ namespace Microsoft.SharePoint
     {
         public SPList ParentList;
         public SPFile File;
+        public Dictionary<string, object> Stored = new();
         public SPWeb Web => this.ParentList.ParentWeb;
         public string DisplayName => Path.GetFileNameWithoutExtension(this.File.Url);
         public void Delete()
@@ -115,6 +117,7 @@ namespace Microsoft.SharePoint
             this.ParentList.Items.Remove(this);
             this.File.Delete();
         }
+        public void Update() => this.Stored = new(this);
     }
 
     public class SPView

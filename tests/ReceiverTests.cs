@@ -32,7 +32,7 @@ namespace MyMasters.Tests
             Assert.Equal("/my/personal/user/_catalogs/masterpage/PersonalSite.master", this.Web.CustomMasterUrl);
             SPListItem page = this.DefaultPage();
             Assert.Equal("Pages/Wellcome.aspx", page.File.Url);
-            Assert.Equal("Wellcome to my personal site", page["Title"]);
+            Assert.Equal("Wellcome to my personal site", page.Stored["Title"]);
             Assert.True(page.File.Published);
             Assert.Equal(new[] { "Latest blog posts", "Shared Documents", "Personal Documents" }, this.WebParts().Select(part => part.Title));
             XsltListViewWebPart documents = (XsltListViewWebPart)this.WebParts()[1];
