@@ -169,7 +169,7 @@ namespace MyMasters.Features.MyMasters
                         System.Web.UI.WebControls.WebParts.WebPart webPart = webPartManager.ImportWebPart(xmlReader, out errorMessage);
                         // The zone indexes 0, 1 and 2 fix the top-to-bottom order: blog posts,
                         // then Shared Documents, then Personal Documents.
-                        webPartManager.AddWebPart(webPart, "Header", Convert.ToInt32(0));
+                        webPartManager.AddWebPart(webPart, "Header", 0);
                     }
                 }
 
@@ -187,7 +187,7 @@ namespace MyMasters.Features.MyMasters
                 webpart.ChromeType = System.Web.UI.WebControls.WebParts.PartChromeType.TitleOnly;
                 webpart.ViewGuid = listView.ID.ToString();
                 webpart.XmlDefinition = listView.GetViewXml();
-                webPartManager.AddWebPart(webpart, "Header", Convert.ToInt32(1));
+                webPartManager.AddWebPart(webpart, "Header", 1);
 
                 XsltListViewWebPart webPart2 = new XsltListViewWebPart();
                 webPart2.ListId = personalDocs.ID;
@@ -195,7 +195,7 @@ namespace MyMasters.Features.MyMasters
                 webPart2.ChromeType = System.Web.UI.WebControls.WebParts.PartChromeType.TitleOnly;
                 webPart2.ViewGuid = personalDocsView.ID.ToString();
                 webPart2.XmlDefinition = personalDocsView.GetViewXml();
-                webPartManager.AddWebPart(webPart2, "Header", Convert.ToInt32(2));
+                webPartManager.AddWebPart(webPart2, "Header", 2);
             }
             finally
             {
