@@ -95,12 +95,12 @@ namespace MyMasters.Features.MyMasters
             SPSite site = (SPSite)properties.Feature.Parent;
             SPWeb web = site.OpenWeb();
 
-            PublishingSite pubsite = new PublishingSite(site);
-            SPContentType contentType = pubsite.ContentTypes["Welcome Page"];
-            PageLayoutCollection PageLayout = pubsite.GetPageLayouts(contentType, true);
+            PublishingSite pubSite = new PublishingSite(site);
+            SPContentType contentType = pubSite.ContentTypes["Welcome Page"];
+            PageLayoutCollection pageLayouts = pubSite.GetPageLayouts(contentType, true);
             // The first layout for the Welcome Page content type is used. If none exists, indexing
             // it throws and activation fails.
-            PageLayout layout = PageLayout[0];
+            PageLayout layout = pageLayouts[0];
 
             PublishingWeb pubWeb = PublishingWeb.GetPublishingWeb(web);
             PublishingPageCollection pages = pubWeb.GetPublishingPages();
@@ -145,9 +145,9 @@ namespace MyMasters.Features.MyMasters
 
             // Create wellcome page
             PublishingPage newPage = pages.Add("Wellcome.aspx", layout);
-            SPListItem newRootFolder = newPage.ListItem;
-            newRootFolder["Title"] = "Wellcome to my personal site";
-            newRootFolder.Update();
+            SPListItem newPageItem = newPage.ListItem;
+            newPageItem["Title"] = "Wellcome to my personal site";
+            newPageItem.Update();
 
             // Configure wellcome page
             SPLimitedWebPartManager webPartManager = web.GetLimitedWebPartManager(newPage.Url, PersonalizationScope.Shared);
@@ -204,9 +204,9 @@ namespace MyMasters.Features.MyMasters
             }
 
             // Set wellcome page as default for Pablishing web
-            newRootFolder.File.CheckIn("Administravily Check in");
-            newRootFolder.File.Publish("Administravily Published");
-            pubWeb.DefaultPage = newRootFolder.File;
+            newPageItem.File.CheckIn("Administravily Check in");
+            newPageItem.File.Publish("Administravily Published");
+            pubWeb.DefaultPage = newPageItem.File;
             pubWeb.Update();
 
             // Delete bufer file
