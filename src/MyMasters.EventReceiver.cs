@@ -154,9 +154,9 @@ namespace MyMasters.Features.MyMasters
             try
             {
                 // Add Blog Post Web part
-                SPList userCatalog = web.GetCatalog(SPListTemplateType.WebPartCatalog);
+                SPList webPartCatalog = web.GetCatalog(SPListTemplateType.WebPartCatalog);
 
-                foreach (SPListItem item in userCatalog.Items)
+                foreach (SPListItem item in webPartCatalog.Items)
                 {
                     if (item.DisplayName == "LatestBlogPostsPublic")
                     {
@@ -181,21 +181,21 @@ namespace MyMasters.Features.MyMasters
                 SPList personalDocs = web.Lists["Personal Documents"];
                 SPView personalDocsView = personalDocs.Views[0];
 
-                XsltListViewWebPart webpart = new XsltListViewWebPart();
-                webpart.ListId = list.ID;
-                webpart.Title = "Shared Documents";
-                webpart.ChromeType = System.Web.UI.WebControls.WebParts.PartChromeType.TitleOnly;
-                webpart.ViewGuid = listView.ID.ToString();
-                webpart.XmlDefinition = listView.GetViewXml();
-                webPartManager.AddWebPart(webpart, "Header", 1);
+                XsltListViewWebPart listPart = new XsltListViewWebPart();
+                listPart.ListId = list.ID;
+                listPart.Title = "Shared Documents";
+                listPart.ChromeType = System.Web.UI.WebControls.WebParts.PartChromeType.TitleOnly;
+                listPart.ViewGuid = listView.ID.ToString();
+                listPart.XmlDefinition = listView.GetViewXml();
+                webPartManager.AddWebPart(listPart, "Header", 1);
 
-                XsltListViewWebPart webPart2 = new XsltListViewWebPart();
-                webPart2.ListId = personalDocs.ID;
-                webPart2.Title = "Personal Documents";
-                webPart2.ChromeType = System.Web.UI.WebControls.WebParts.PartChromeType.TitleOnly;
-                webPart2.ViewGuid = personalDocsView.ID.ToString();
-                webPart2.XmlDefinition = personalDocsView.GetViewXml();
-                webPartManager.AddWebPart(webPart2, "Header", 2);
+                XsltListViewWebPart personalDocsPart = new XsltListViewWebPart();
+                personalDocsPart.ListId = personalDocs.ID;
+                personalDocsPart.Title = "Personal Documents";
+                personalDocsPart.ChromeType = System.Web.UI.WebControls.WebParts.PartChromeType.TitleOnly;
+                personalDocsPart.ViewGuid = personalDocsView.ID.ToString();
+                personalDocsPart.XmlDefinition = personalDocsView.GetViewXml();
+                webPartManager.AddWebPart(personalDocsPart, "Header", 2);
             }
             finally
             {
